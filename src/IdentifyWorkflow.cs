@@ -1,0 +1,3 @@
+namespace RensaVel.Server;
+
+public delegate void IdentifyProgressReporter(IdentifyPhaseProgress update);
