@@ -283,6 +283,7 @@ internal static class IdentifyFolderWorker
                 payloads.Add(("item", payload));
             }
 
+            job.IncrementProcessed();
             await FlushFromQueue(i, payloads).ConfigureAwait(false);
         }
 

@@ -24,6 +24,7 @@ public sealed class LanAccessService
     private readonly TimeSpan _cookieLifetime = TimeSpan.FromHours(8);
     private readonly byte[] _signingKey;
     private readonly string[] _advertiseAddresses;
+    private readonly string[] _routeProbeTargets;
     private readonly LanUserRepository _users;
 
     public IReadOnlySet<string> PublicTabs
@@ -53,6 +54,7 @@ public sealed class LanAccessService
         var defaultEnabled = config.GetValue<bool?>("LanAccess:Enabled") ?? true;
         var defaultTabs = config.GetSection("LanAccess:PublicTabs").Get<string[]>() ?? new[] { "report", "results", "about" };
         _advertiseAddresses = config.GetSection("LanAccess:AdvertiseAddresses").Get<string[]>() ?? Array.Empty<string>();
+        _routeProbeTargets = config.GetSection("LanAccess:RouteProbeTargets").Get<string[]>() ?? new[] { "8.8.8.8", "1.1.1.1", "208.67.222.222" };
         var cookieKey = config["LanAccess:CookieKey"];
         _signingKey = !string.IsNullOrWhiteSpace(cookieKey)
             ? Encoding.UTF8.GetBytes(cookieKey)
@@ -377,7 +379,7 @@ public sealed class LanAccessService
         var list = new List<string>();
         CollectLanAddressesFromInterfaces(list);
         CollectLanAddressesFromDns(list);
-        CollectLanAddressFromOutboundRoute(list);
+        CollectLanAddressFromOutboundRoute(list, _routeProbeTargets);
         foreach (var addr in _advertiseAddresses)
             AddLanAddress(list, addr);
         SortLanAddresses(list);
@@ -446,10 +448,9 @@ public sealed class LanAccessService
         catch { }
     }
 
-    private static void CollectLanAddressFromOutboundRoute(List<string> list)
+    private static void CollectLanAddressFromOutboundRoute(List<string> list, string[] targets)
     {
         // UDP connect does not send packets; it reports the source IP the OS would use on your LAN.
-        var targets = new[] { "8.8.8.8", "1.1.1.1", "208.67.222.222" };
         foreach (var target in targets)
         {
             try

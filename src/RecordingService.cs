@@ -1072,7 +1072,7 @@ public sealed class RecordingService : IAsyncDisposable
                 };
                 psi.ArgumentList.Add("-hide_banner");
                 psi.ArgumentList.Add("-loglevel");
-                psi.ArgumentList.Add("warning");
+                psi.ArgumentList.Add("info");
                 psi.ArgumentList.Add("-reconnect");
                 psi.ArgumentList.Add("1");
                 psi.ArgumentList.Add("-reconnect_streamed");

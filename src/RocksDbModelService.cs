@@ -95,7 +95,7 @@ public sealed class RocksDbModelService : IModelService, IQueryService, IDisposa
             .SetPinL0FilterAndIndexBlocksInCache(true);
 
         var dbOpts = new DbOptions().SetCreateIfMissing(true);
-        var colOpts = ((ColumnFamilyOptions)dbOpts)
+        var colOpts = dbOpts
             .SetCompression(Compression.Lz4)
             .SetBlockBasedTableFactory(table);
 
@@ -189,12 +189,12 @@ public sealed class RocksDbModelService : IModelService, IQueryService, IDisposa
                 }
 
                 batch.Put(KeyS(media, sRef), SerializeSub(s));
-                batch.Put(KeyX(media, trackRef, sRef), []);
+                batch.Put(KeyX(media, trackRef, sRef), Array.Empty<byte>());
 
                 var bins = s.Hashes;
                 for (var table = 0; table < bins.Length; table++)
                 {
-                    batch.Put(KeyH(media, (byte)table, bins[table], sRef), []);
+                    batch.Put(KeyH(media, (byte)table, bins[table], sRef), Array.Empty<byte>());
                 }
 
                 subCount++;

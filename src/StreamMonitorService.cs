@@ -1581,7 +1581,7 @@ public sealed class StreamMonitorService : IAsyncDisposable
 
             var resolved = await StreamFetchUrlBuilder.ResolveAsync(
                 stream, parent.JioTvPort, parent.config, parent.logger, ct,
-                bustYoutubeCache: YoutubeStreamResolver.IsYoutubePageUrl(stream.Url)).ConfigureAwait(false);
+                youtubeAudioOnly: YoutubeStreamResolver.IsYoutubePageUrl(stream.Url)).ConfigureAwait(false);
             if (!YoutubeStreamResolver.IsDirectMediaUrl(resolved.FetchUrl))
             {
                 cachedFetchUrl = null;
