@@ -145,7 +145,7 @@ public class HttpJobTests
 
         (await client.PostAsync($"/api/recording/{id}/start?segmentSeconds=60", null)).EnsureSuccessStatusCode();
         var file = await PollAsync(async () =>
-            (await Json(await client.GetAsync("/api/recording/files"))).EnumerateArray().FirstOrDefault(f => f.GetProperty("sizeBytes").GetInt64() > 100_000));
+            (await Json(await client.GetAsync("/api/recording/files"))).EnumerateArray().FirstOrDefault(f => f.GetProperty("sizeBytes").GetInt64() > 20_000));
         HttpResponseMessage live;
         for (var i = 0; (live = await client.GetAsync($"/api/recording/{id}/live")).StatusCode != HttpStatusCode.OK && i < 60; i++)
             await Task.Delay(500);
@@ -155,7 +155,7 @@ public class HttpJobTests
         var url = file.GetProperty("url").GetString();
         var download = await client.GetAsync(url);
         Assert.Equal("audio/mpeg", download.Content.Headers.ContentType?.MediaType);
-        Assert.True((await download.Content.ReadAsByteArrayAsync()).Length > 100_000);
+        Assert.True((await download.Content.ReadAsByteArrayAsync()).Length > 20_000);
         (await client.DeleteAsync(url)).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(url)).StatusCode);
     }

@@ -77,7 +77,7 @@ internal sealed class ServerFactory : WebApplicationFactory<Program>
     }
 }
 
-/// <summary>Serves the files of a folder over HTTP on 127.0.0.1 (a stand-in stream source for the monitor and recorder).</summary>
+/// <summary>Serves the files of a folder over HTTP on 127.0.0.1 at a live pace (a stream source for the monitor and recorder).</summary>
 internal sealed class StaticFileServer : IDisposable
 {
     private readonly HttpListener listener = new();
@@ -104,8 +104,15 @@ internal sealed class StaticFileServer : IDisposable
                     if (File.Exists(path))
                     {
                         ctx.Response.ContentType = "audio/mpeg";
+                        // About twice real time for 128 kbps audio, so recorder and monitor read it like a live stream.
                         await using var fs = File.OpenRead(path);
-                        await fs.CopyToAsync(ctx.Response.OutputStream);
+                        var chunk = new byte[4096];
+                        int n;
+                        while ((n = await fs.ReadAsync(chunk)) > 0)
+                        {
+                            await ctx.Response.OutputStream.WriteAsync(chunk.AsMemory(0, n));
+                            await Task.Delay(125);
+                        }
                     }
                     else
                     {
