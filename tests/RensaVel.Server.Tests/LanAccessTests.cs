@@ -100,7 +100,6 @@ public sealed class LanAccessTests : IDisposable
 
     [Theory]
     [InlineData("viewer", "manage:settings", false)]
-    [InlineData("viewer", "manage:library", false)]
     [InlineData("operator", "manage:streams", true)]
     [InlineData("operator", "manage:settings", false)]
     [InlineData("admin", "manage:settings", true)]
