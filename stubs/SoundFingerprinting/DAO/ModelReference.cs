@@ -24,8 +24,6 @@ public sealed class ModelReference<TId> : IModelReference, IEquatable<ModelRefer
     public override bool Equals(object? obj) => obj is ModelReference<TId> other && Equals(other);
 
     public override int GetHashCode() => Id.GetHashCode();
-
-    public override string ToString() => Id.ToString() ?? string.Empty;
 }
 
 /// <summary>Hands out track and sub-fingerprint references, continuing after the given maxima.</summary>

@@ -8,17 +8,6 @@ public sealed class Candidates
 {
     private readonly Dictionary<IModelReference, List<MatchedWith>> matches = new();
 
-    public int Count
-    {
-        get
-        {
-            lock (matches)
-            {
-                return matches.Count;
-            }
-        }
-    }
-
     public void AddMatchesForTrack(IModelReference trackReference, IEnumerable<MatchedWith> matchedWith)
     {
         lock (matches)
