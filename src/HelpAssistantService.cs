@@ -147,9 +147,9 @@ public static class HelpAssistantService
         else if (normalized.Contains("table", StringComparison.OrdinalIgnoreCase))
             pool = pool.Where(e => e.Kind == "table");
 
-        var list = pool.OrderBy(e => e.Question).ToList();
+        var list = pool.OrderBy(e => e.Tab).ThenBy(e => e.Kind).ThenBy(e => e.Question).ToList();
         if (list.Count == 0)
-            list = HelpKnowledgeBase.All.OrderBy(e => e.Question).ToList();
+            list = HelpKnowledgeBase.All.OrderBy(e => e.Tab).ThenBy(e => e.Kind).ThenBy(e => e.Question).ToList();
 
         var steps = new List<string>();
         string? currentSection = null;

@@ -45,7 +45,7 @@ public sealed class LanAccessService
     public LanAccessService(IConfiguration config, LanUserRepository users, ILogger<LanAccessService> logger)
     {
         _users = users;
-        var dataDir = config["Storage:DataDirectory"] ?? "data";
+        var dataDir = Path.Combine(AppContext.BaseDirectory, config["Storage:DataDirectory"] ?? "data"); // a rooted setting stays as is
         try { Directory.CreateDirectory(dataDir); } catch { }
         _stateFile = Path.Combine(dataDir, "lanaccess.json");
 

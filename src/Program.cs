@@ -57,17 +57,22 @@ app.MapPut("/api/libraries/active", (HttpContext ctx, LibraryRequest body, Finge
 {
     if (Denied(ctx, "manage:library")) return Results.Empty;
     if (string.IsNullOrWhiteSpace(body.Name)) return Results.BadRequest(new { error = "Library name required." });
-    store.SetActiveLibrary(body.Name);
+    try { store.SetActiveLibrary(body.Name); }
+    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
     return Results.Ok(new { active = store.ActiveLibrary });
 });
 
 app.MapGet("/api/library/tracks", (string? library, FingerprintStore store) =>
-    store.ListTracks(library).Select(t => new { t.Id, t.Title, t.Artist }));
+{
+    try { return Results.Ok(store.ListTracks(library).Select(t => new { t.Id, t.Title, t.Artist })); }
+    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+});
 
 app.MapDelete("/api/library/tracks", (HttpContext ctx, string? library, string id, FingerprintStore store) =>
 {
     if (Denied(ctx, "manage:library")) return Results.Empty;
-    return store.DeleteTrack(library, id) ? Results.Ok(new { deleted = id }) : Results.NotFound();
+    try { return store.DeleteTrack(library, id) ? Results.Ok(new { deleted = id }) : Results.NotFound(); }
+    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
 });
 
 app.MapPost("/api/fingerprint/upload", async (HttpContext ctx, FingerprintStore store) =>
@@ -180,11 +185,7 @@ app.MapPost("/api/identify", async (HttpContext ctx, FingerprintStore store, Lic
         if (path is null) return Results.BadRequest(new { error });
         var seconds = store.TryGetMediaDurationSeconds(path);
         if (usage.WouldExceed(lic.LicenseKey, lic.MaxOfflineHours, seconds))
-            return Results.Json(new
-            {
-                code = "offline_identify_quota_exceeded",
-                error = $"Offline identification quota reached ({usage.GetUsedHours(lic.LicenseKey):0.##} / {lic.MaxOfflineHours:0.##} hours)."
-            }, statusCode: StatusCodes.Status403Forbidden);
+            return QuotaExceeded(lic, usage);
         var votes = int.TryParse(form["thresholdVotes"], out var v) && v > 0 ? v : MonitorDefaults.DefaultThresholdVotes;
         var minConfidence = double.TryParse(form["minConfidence"], System.Globalization.CultureInfo.InvariantCulture, out var mc) ? mc : 0;
         var topN = int.TryParse(form["topN"], out var n) && n > 0 ? n : 5;
@@ -195,6 +196,10 @@ app.MapPost("/api/identify", async (HttpContext ctx, FingerprintStore store, Lic
             durationSeconds = seconds,
             matches = result.Matches.Where(m => m.Confidence >= minConfidence).Take(topN)
         });
+    }
+    catch (ArgumentException ex)
+    {
+        return Results.BadRequest(new { error = ex.Message });
     }
     finally
     {
@@ -208,6 +213,8 @@ app.MapPost("/api/identify/folder", (HttpContext ctx, FolderIdentifyRequest req,
     if (Denied(ctx, "manage:library")) return Results.Empty;
     if (string.IsNullOrWhiteSpace(req.Folder) || !Directory.Exists(req.Folder))
         return Results.BadRequest(new { error = $"Folder not found: {req.Folder}" });
+    if (usage.IsAtOrOverLimit(lic.LicenseKey, lic.MaxOfflineHours))
+        return QuotaExceeded(lic, usage);
     var files = FindMediaFiles(req.Folder, req.Extensions);
     var options = new IdentifyJobOptions
     {
@@ -470,6 +477,12 @@ app.Run();
 
 static bool Denied(HttpContext ctx, string permission) =>
     ctx.RequestServices.GetRequiredService<LanAccessService>().RequirePermissionOr403(ctx, permission);
+
+static IResult QuotaExceeded(LicenseService lic, OfflineIdentifyUsageService usage) => Results.Json(new
+{
+    code = "offline_identify_quota_exceeded",
+    error = $"Offline identification quota reached ({usage.GetUsedHours(lic.LicenseKey):0.##} / {lic.MaxOfflineHours:0.##} hours)."
+}, statusCode: StatusCodes.Status403Forbidden);
 
 static DateTime? Utc(DateTime? value) =>
     value is { Kind: DateTimeKind.Local } local ? local.ToUniversalTime() : value is { } v ? DateTime.SpecifyKind(v, DateTimeKind.Utc) : null;

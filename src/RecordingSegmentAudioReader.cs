@@ -56,10 +56,12 @@ internal static class RecordingSegmentAudioReader
         }
 
         var stderr = (await stderrTask.ConfigureAwait(false)).Trim();
-        // A WAV header alone is 44 bytes; anything under 1 KiB holds no usable audio.
-        var ok = proc.ExitCode == 0 && File.Exists(wavPath) && new FileInfo(wavPath).Length > 1024;
+        // 44-byte header, then 16-bit mono: the slice must hold the whole interval (within 0.5 s), or the recording
+        // did not hold it yet.
+        var minBytes = 44 + 2L * (long)((seconds - 0.5) * sampleRate);
+        var ok = proc.ExitCode == 0 && File.Exists(wavPath) && new FileInfo(wavPath).Length >= Math.Max(1024, minBytes);
         if (!ok)
-            logger.LogDebug("Segment slice {Segment} @ {Offset}s gave no audio: {Err}", segmentPath, offsetSeconds, stderr);
-        return ok ? (true, null) : (false, stderr.Length > 0 ? stderr : "no audio in the recording at that offset");
+            logger.LogDebug("Segment slice {Segment} @ {Offset}s gave too little audio: {Err}", segmentPath, offsetSeconds, stderr);
+        return ok ? (true, null) : (false, stderr.Length > 0 ? stderr : "the recording does not hold the whole interval at that offset");
     }
 }

@@ -1188,8 +1188,7 @@ public sealed class StreamMonitorService : IAsyncDisposable
                     }
                     finally
                     {
-                        if (!string.IsNullOrEmpty(job.WavPath))
-                            parent.ClearInFlight(job.WavPath);
+                        ReleaseCaptureJobResources(job);
                         Interlocked.Decrement(ref pendingIdentifications);
                     }
                 }
@@ -1625,6 +1624,10 @@ public sealed class StreamMonitorService : IAsyncDisposable
             var offset = (slotStart - segStartUtc).TotalSeconds;
             if (offset < 0)
                 return false;
+            // Cut only once the recording holds the whole window (as ProcessReadyScheduleSlotsAsync waits for ready slots).
+            var untilReady = slotStart.AddSeconds(captureSeconds + RecordingSliceReadySeconds) - DateTime.UtcNow;
+            if (untilReady > TimeSpan.Zero)
+                await Task.Delay(untilReady, ct).ConfigureAwait(false);
             var st = parent.store.FingerprintSampleRate;
             var (ok, err) = await RecordingSegmentAudioReader.ExtractIntervalToWavAsync(
                 segPath, wavPath, offset, captureSeconds, st, parent.ffmpegPath, parent.reaper, parent.logger, ct).ConfigureAwait(false);

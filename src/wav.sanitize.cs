@@ -265,7 +265,13 @@ internal static class WavSanitizer
         var outPath = Path.Combine(tempDir, $"{Guid.NewGuid():N}.wav");
 
         using var reader = new NAudio.Wave.WaveFileReader(sourcePath);
-        NAudio.Wave.ISampleProvider provider = reader.ToSampleProvider();
+        // NAudio's sample providers take no WAVE_FORMAT_EXTENSIBLE: read its data as the plain format of its SubFormat.
+        var f = reader.WaveFormat;
+        NAudio.Wave.WaveStream source = f is NAudio.Wave.WaveFormatExtraData { Encoding: NAudio.Wave.WaveFormatEncoding.Extensible, ExtraSize: >= 22 } x
+            ? new NAudio.Wave.RawSourceWaveStream(reader, NAudio.Wave.WaveFormat.CreateCustomFormat((NAudio.Wave.WaveFormatEncoding)BitConverter.ToUInt16(x.ExtraData, 6),
+                f.SampleRate, f.Channels, f.AverageBytesPerSecond, f.BlockAlign, f.BitsPerSample))
+            : reader;
+        NAudio.Wave.ISampleProvider provider = source.ToSampleProvider();
 
         if (reader.WaveFormat.SampleRate != targetRate)
         {

@@ -24,6 +24,15 @@ public class HelpAssistantTests
     }
 
     [Fact]
+    public void WholeCatalogue_ShowsEachSectionHeaderOnce()
+    {
+        var headers = HelpAssistantService.Answer("catalog").Steps.Where(s => s.StartsWith("── ")).ToList();
+
+        Assert.True(headers.Count > 1);
+        Assert.Equal(headers.Distinct().Count(), headers.Count);
+    }
+
+    [Fact]
     public void NonsenseQuestion_GetsTheFallback()
     {
         var answer = HelpAssistantService.Answer("blorp wuggle");

@@ -33,6 +33,45 @@ public class HttpJobTests
     }
 
     [Fact]
+    public async Task ExtensibleFloatWavAt32kHz_IsResampledForUploadAndIdentify()
+    {
+        using var factory = new ServerFactory();
+        var client = factory.CreateClient();
+        var source = TestAudio.WriteWav(Path.Combine(factory.Root, "a.wav"), SongA);
+        var song = TestAudio.Encode(source, Path.Combine(factory.Root, "Song A.wav"), "-ar", "32000", "-c:a", "pcm_f32le");
+        var clip = TestAudio.Encode(source, Path.Combine(factory.Root, "clip.wav"), "-ss", "7", "-t", "10", "-ar", "32000", "-c:a", "pcm_f32le");
+        Assert.Equal(0xFFFE, BitConverter.ToUInt16(File.ReadAllBytes(song), 20)); // WAVE_FORMAT_EXTENSIBLE
+
+        var added = await Json(await client.PostAsync("/api/fingerprint/upload", Upload("files", song)));
+        var identified = await Json(await client.PostAsync("/api/identify", Upload("file", clip)));
+
+        Assert.Equal("added", added[0].GetProperty("status").GetString());
+        Assert.Equal("Song A.wav", identified.GetProperty("matches")[0].GetProperty("trackId").GetString());
+    }
+
+    [Fact]
+    public async Task InvalidLibraryName_Answers400WithItsMessage()
+    {
+        using var factory = new ServerFactory();
+        var client = factory.CreateClient();
+        var identify = Upload("file", TestAudio.WriteWav(Path.Combine(factory.Root, "clip.wav"), SongA[..(5 * TestAudio.Rate)]));
+        identify.Add(new StringContent("a/b"), "library");
+
+        HttpResponseMessage[] responses =
+        [
+            await client.PutAsJsonAsync("/api/libraries/active", new { name = "a/b" }),
+            await client.GetAsync("/api/library/tracks?library=.."),
+            await client.PostAsync("/api/identify", identify)
+        ];
+
+        foreach (var response in responses)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.StartsWith("Invalid library name", (await Json(response)).GetProperty("error").GetString());
+        }
+    }
+
+    [Fact]
     public async Task FingerprintExport_OpensAsWorkbookWithItsHeaders()
     {
         using var factory = new ServerFactory();
@@ -70,6 +109,23 @@ public class HttpJobTests
         Assert.Equal("commercial", updated.GetProperty("playKind").GetString());
         Assert.Equal("Host", updated.GetProperty("playKindUpdatedBy").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync("/api/offline/999999/play-details", new { playKind = "x" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task FolderIdentify_IsRefusedOnceTheTrialAllowanceIsSpent()
+    {
+        using var factory = new ServerFactory();
+        var client = factory.CreateClient();
+        var lic = factory.Services.GetRequiredService<LicenseService>();
+        factory.Services.GetRequiredService<OfflineIdentifyUsageService>().AddProcessedSeconds(lic.LicenseKey, lic.MaxOfflineHours * 3600);
+        var scan = Path.Combine(factory.Root, "scan");
+        TestAudio.WriteWav(Path.Combine(scan, "a.wav"), SongA[..(5 * TestAudio.Rate)]);
+
+        var response = await client.PostAsJsonAsync("/api/identify/folder", new { folder = scan });
+
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Equal("offline_identify_quota_exceeded", (await Json(response)).GetProperty("code").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/identify/jobs/current")).StatusCode);
     }
 
     [Fact]
@@ -112,10 +168,11 @@ public class HttpJobTests
     {
         using var factory = new ServerFactory();
         var client = factory.CreateClient();
-        await FingerprintLibraryAsync(client, factory.Root);
-        var media = Path.Combine(factory.Root, "media");
-        TestAudio.Encode(TestAudio.WriteWav(Path.Combine(media, "a.wav"), SongA), Path.Combine(media, "song.mp3"));
-        using var source = new StaticFileServer(media);
+        // One long track, so that no window spans a change of track.
+        var song = TestAudio.WriteWav(Path.Combine(factory.Root, "media", "Long Song.wav"), TestAudio.Melody(13, 90));
+        Assert.Equal("added", (await Json(await client.PostAsync("/api/fingerprint/upload", Upload("files", song))))[0].GetProperty("status").GetString());
+        TestAudio.Encode(song, Path.Combine(factory.Root, "media", "song.mp3"));
+        using var source = new StaticFileServer(Path.Combine(factory.Root, "media"));
 
         var stream = await Json(await client.PostAsJsonAsync("/api/streams", new
         {
@@ -123,12 +180,23 @@ public class HttpJobTests
         }));
         var id = stream.GetProperty("id").GetString();
 
-        var match = await PollAsync(async () =>
+        // Saving the stream also starts its recording; windows cut from it must be whole, and their WAVs removed.
+        var rows = await PollAsync(async () =>
         {
-            var rows = await Json(await client.GetAsync($"/api/monitor/log?stream={id}"));
-            return rows.EnumerateArray().FirstOrDefault(r => r.GetProperty("type").GetString() == "match");
+            var log = await Json(await client.GetAsync($"/api/monitor/log?stream={id}"));
+            return log.GetArrayLength() >= 8 ? log : default;
         });
-        Assert.Equal("Album/Song A.wav", match.GetProperty("trackId").GetString());
+        var captures = Path.Combine(Path.GetTempPath(), "sfp-server-monitor", id!);
+        foreach (var row in rows.EnumerateArray())
+        {
+            Assert.Equal("match", row.GetProperty("type").GetString());
+            Assert.Equal("Long Song.wav", row.GetProperty("trackId").GetString());
+            Assert.InRange(row.GetProperty("queryLengthSeconds").GetDouble(), 4.5, 5.5);
+            var stamp = row.GetProperty("timeUtc").GetDateTime().ToUniversalTime().ToString("yyyyMMddTHHmmssfff");
+            for (var i = 0; Directory.GetFiles(captures, stamp + "Z_*.wav").Length > 0 && i < 10; i++)
+                await Task.Delay(200);
+            Assert.Empty(Directory.GetFiles(captures, stamp + "Z_*.wav"));
+        }
         (await client.DeleteAsync($"/api/streams/{id}")).EnsureSuccessStatusCode();
     }
 

@@ -43,10 +43,11 @@ internal static class TestAudio
         return path;
     }
 
-    /// <summary>Encode with ffmpeg (e.g. to .mp3) and return the new path.</summary>
-    public static string Encode(string source, string target)
+    /// <summary>Encode with ffmpeg (e.g. to .mp3 at 128 kbps, or with the output options given) and return the new path.</summary>
+    public static string Encode(string source, string target, params string[] options)
     {
-        using var p = Process.Start(new ProcessStartInfo("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-i", source, "-b:a", "128k", target])
+        string[] output = options.Length > 0 ? options : ["-b:a", "128k"];
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-i", source, .. output, target])
         {
             RedirectStandardError = true
         })!;
@@ -98,34 +99,40 @@ internal sealed class StaticFileServer : IDisposable
                 HttpListenerContext ctx;
                 try { ctx = await listener.GetContextAsync(); }
                 catch { return; }
-                var path = Path.Combine(folder, Path.GetFileName(ctx.Request.Url!.AbsolutePath));
-                try
-                {
-                    if (File.Exists(path))
-                    {
-                        ctx.Response.ContentType = "audio/mpeg";
-                        // About twice real time for 128 kbps audio, so recorder and monitor read it like a live stream.
-                        await using var fs = File.OpenRead(path);
-                        var chunk = new byte[4096];
-                        int n;
-                        while ((n = await fs.ReadAsync(chunk)) > 0)
-                        {
-                            await ctx.Response.OutputStream.WriteAsync(chunk.AsMemory(0, n));
-                            await Task.Delay(125);
-                        }
-                    }
-                    else
-                    {
-                        ctx.Response.StatusCode = 404;
-                    }
-                    ctx.Response.Close();
-                }
-                catch
-                {
-                    // client hung up
-                }
+                _ = Task.Run(() => ServeAsync(ctx, Path.Combine(folder, Path.GetFileName(ctx.Request.Url!.AbsolutePath))));
             }
         });
+    }
+
+    private static async Task ServeAsync(HttpListenerContext ctx, string path)
+    {
+        try
+        {
+            if (File.Exists(path))
+            {
+                ctx.Response.ContentType = "audio/mpeg";
+                // Like a live stream of 128 kbps audio: about 16 s at once (as a live HLS player starts a few segments
+                // back), then real time.
+                await using var fs = File.OpenRead(path);
+                var chunk = new byte[4000];
+                int n;
+                for (var sent = 0; (n = await fs.ReadAsync(chunk)) > 0; sent++)
+                {
+                    await ctx.Response.OutputStream.WriteAsync(chunk.AsMemory(0, n));
+                    if (sent >= 66)
+                        await Task.Delay(250);
+                }
+            }
+            else
+            {
+                ctx.Response.StatusCode = 404;
+            }
+            ctx.Response.Close();
+        }
+        catch
+        {
+            // client hung up
+        }
     }
 
     public string BaseUrl { get; }
