@@ -57,23 +57,18 @@ app.MapPut("/api/libraries/active", (HttpContext ctx, LibraryRequest body, Finge
 {
     if (Denied(ctx, "manage:library")) return Results.Empty;
     if (string.IsNullOrWhiteSpace(body.Name)) return Results.BadRequest(new { error = "Library name required." });
-    try { store.SetActiveLibrary(body.Name); }
-    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+    store.SetActiveLibrary(body.Name);
     return Results.Ok(new { active = store.ActiveLibrary });
-});
+}).AddEndpointFilter(BadLibraryNameIs400);
 
 app.MapGet("/api/library/tracks", (string? library, FingerprintStore store) =>
-{
-    try { return Results.Ok(store.ListTracks(library).Select(t => new { t.Id, t.Title, t.Artist })); }
-    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-});
+    store.ListTracks(library).Select(t => new { t.Id, t.Title, t.Artist })).AddEndpointFilter(BadLibraryNameIs400);
 
 app.MapDelete("/api/library/tracks", (HttpContext ctx, string? library, string id, FingerprintStore store) =>
 {
     if (Denied(ctx, "manage:library")) return Results.Empty;
-    try { return store.DeleteTrack(library, id) ? Results.Ok(new { deleted = id }) : Results.NotFound(); }
-    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-});
+    return store.DeleteTrack(library, id) ? Results.Ok(new { deleted = id }) : Results.NotFound();
+}).AddEndpointFilter(BadLibraryNameIs400);
 
 app.MapPost("/api/fingerprint/upload", async (HttpContext ctx, FingerprintStore store) =>
 {
@@ -197,15 +192,11 @@ app.MapPost("/api/identify", async (HttpContext ctx, FingerprintStore store, Lic
             matches = result.Matches.Where(m => m.Confidence >= minConfidence).Take(topN)
         });
     }
-    catch (ArgumentException ex)
-    {
-        return Results.BadRequest(new { error = ex.Message });
-    }
     finally
     {
         temp.ForEach(f => File.Delete(f));
     }
-});
+}).AddEndpointFilter(BadLibraryNameIs400);
 
 app.MapPost("/api/identify/folder", (HttpContext ctx, FolderIdentifyRequest req, IdentifyJobManager jobs, FingerprintStore store,
     OfflineResultsRepository offline, LicenseService lic, OfflineIdentifyUsageService usage) =>
@@ -477,6 +468,13 @@ app.Run();
 
 static bool Denied(HttpContext ctx, string permission) =>
     ctx.RequestServices.GetRequiredService<LanAccessService>().RequirePermissionOr403(ctx, permission);
+
+// FingerprintStore refuses a library name that is no plain folder name (ArgumentException): the caller's mistake.
+static async ValueTask<object?> BadLibraryNameIs400(EndpointFilterInvocationContext ctx, EndpointFilterDelegate next)
+{
+    try { return await next(ctx); }
+    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+}
 
 static IResult QuotaExceeded(LicenseService lic, OfflineIdentifyUsageService usage) => Results.Json(new
 {
