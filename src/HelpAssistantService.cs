@@ -363,9 +363,10 @@ public static class HelpAssistantService
     private static string? DetectTabHint(string normalized)
     {
         var q = normalized.ToLowerInvariant();
+        var words = Tokenize(normalized);
         foreach (var (alias, tab) in TabAliases)
         {
-            if (alias.Length >= 4 && q.Contains(alias, StringComparison.Ordinal))
+            if (alias.Length >= 4 && words.Any(w => w.StartsWith(alias, StringComparison.Ordinal)))
                 return tab;
         }
 
@@ -460,7 +461,7 @@ public static class HelpAssistantService
             return new List<string>();
 
         return text.ToLowerInvariant()
-            .Split([' ', '\t', '\n', '\r', ',', '.', '?', '!', ';', ':', '-', '_', '/', 'x', '(', ')'],
+            .Split([' ', '\t', '\n', '\r', ',', '.', '?', '!', ';', ':', '-', '_', '/', '(', ')'],
                 StringSplitOptions.RemoveEmptyEntries)
             .Where(w => w.Length > 1 && !StopWords.Contains(w))
             .Distinct()

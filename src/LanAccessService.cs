@@ -49,7 +49,7 @@ public sealed class LanAccessService
         try { Directory.CreateDirectory(dataDir); } catch { }
         _stateFile = Path.Combine(dataDir, "lanaccess.json");
 
-        var defaultUser = config["LanAccess:Password"] ?? "rensavel-admin";
+        var defaultUser = config["LanAccess:Password"] ?? string.Empty; // no password set: no seeded admin, no break-glass login
         var defaultUsername = config["LanAccess:Username"] ?? "admin";
         var defaultEnabled = config.GetValue<bool?>("LanAccess:Enabled") ?? true;
         var defaultTabs = config.GetSection("LanAccess:PublicTabs").Get<string[]>() ?? new[] { "report", "results", "about" };
@@ -99,11 +99,12 @@ public sealed class LanAccessService
                     .Select(t => (t ?? string.Empty).Trim().ToLowerInvariant())
                     .Where(t => t.Length > 0),
                 StringComparer.OrdinalIgnoreCase);
-            SaveStateLocked();
+            if (!File.Exists(_stateFile)) // a locked or unreadable file is kept, not overwritten with defaults
+                SaveStateLocked();
             logger.LogInformation("LanAccess state initialised at {File} from appsettings defaults.", _stateFile);
         }
 
-        if (_users.CountUsers() == 0)
+        if (_users.CountUsers() == 0 && defaultUser.Length > 0)
         {
             try
             {
@@ -133,7 +134,7 @@ public sealed class LanAccessService
 
         var remote = NormalizeRemoteIpv4(ctx.Connection.RemoteIpAddress);
         if (remote is null)
-            return true;
+            return false;
 
         return GetHostOwnIpv4Set().Contains(remote);
     }
@@ -393,7 +394,10 @@ public sealed class LanAccessService
         if (string.IsNullOrWhiteSpace(url)) return true;
         return url.Contains("0.0.0.0", StringComparison.Ordinal)
             || url.Contains("[::]", StringComparison.Ordinal)
-            || url.Contains("*:5050", StringComparison.Ordinal);
+            || url.Contains("*:5050", StringComparison.Ordinal)
+            || !(url.Contains("localhost", StringComparison.OrdinalIgnoreCase)
+                || url.Contains("127.0.0.1", StringComparison.Ordinal)
+                || url.Contains("[::1]", StringComparison.Ordinal));
     }
 
     private static void CollectLanAddressesFromInterfaces(List<string> list)
@@ -595,7 +599,7 @@ public sealed class LanAccessService
         var parts = raw.Split('.');
         if (!TryParseV2CookieParts(parts, out userId, out _, out _, out _))
             return false;
-        return userId.Length > 0;
+        return userId.Length > 0 && TryParseSessionCookie(raw) is not null;
     }
 
     private LanSession? TryParseSessionCookie(string raw)
@@ -626,7 +630,7 @@ public sealed class LanAccessService
             if (!LanPermissions.IsValidRole(role) && !legacyBreakGlass)
                 return null;
             var record = _users.GetById(userId);
-            if (!legacyBreakGlass && record is not null && !record.Enabled)
+            if (!legacyBreakGlass && (record is null || !record.Enabled))
                 return null;
 
             return new LanSession

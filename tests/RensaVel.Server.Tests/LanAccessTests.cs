@@ -14,6 +14,7 @@ public sealed class LanAccessTests : IDisposable
     private const string HostIp = "127.0.0.1";
     // TEST-NET-2: never one of this machine's own addresses.
     private const string LanIp = "198.51.100.7";
+    private const string LanIpv6 = "2001:db8::7";
 
     private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "rensavel-lan-" + Guid.NewGuid().ToString("N"));
     private readonly LanUserRepository _users;
@@ -64,26 +65,41 @@ public sealed class LanAccessTests : IDisposable
     }
 
     [Fact]
-    public void DisabledUser_IsRefused()
+    public void DisabledOrDeletedUser_IsRefused()
     {
         var cookie = CookieFor("olga", "operator");
+        var deleted = CookieFor("dora", "viewer");
         Assert.NotNull(_lan.GetSession(Client(LanIp, cookie)));
 
-        using (var conn = new SqliteConnection("Data Source=" + Path.Combine(_dataDir, "lan_users.db")))
-        {
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "UPDATE lan_users SET enabled = 0 WHERE username = 'olga'";
-            Assert.Equal(1, cmd.ExecuteNonQuery());
-        }
+        Assert.NotNull(OnUsers("UPDATE lan_users SET enabled = 0 WHERE username = 'olga' RETURNING id"));
+        Assert.NotNull(OnUsers("DELETE FROM lan_users WHERE username = 'dora' RETURNING id"));
 
         Assert.Null(_lan.GetSession(Client(LanIp, cookie)));
+        Assert.False(_lan.HasPermission(Client(LanIp, cookie), "write:playkind"));
         Assert.False(_lan.TryAuthenticate("olga", "pw-olga", out _));
+        Assert.Null(_lan.GetSession(Client(LanIp, deleted)));
+        Assert.False(_lan.HasPermission(Client(LanIp, deleted), "write:playkind"));
+    }
+
+    [Fact]
+    public void SamePassword_IsStoredUnderTwoSaltedHashes()
+    {
+        _users.CreateUser("ann", "same-pw", "viewer", null);
+        _users.CreateUser("ben", "same-pw", "viewer", null);
+
+        var ann = (string)OnUsers("SELECT password_hash FROM lan_users WHERE username = 'ann'")!;
+        var ben = (string)OnUsers("SELECT password_hash FROM lan_users WHERE username = 'ben'")!;
+
+        Assert.NotEqual(ann, ben);
+        Assert.NotEqual(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("same-pw"))), ann);
+        Assert.NotNull(_users.TryValidate("ben", "same-pw"));
     }
 
     [Fact]
     public void TryAuthenticate_TakesStoredUserThenBreakGlass_AndRefusesWrongPassword()
     {
+        // No LanAccess:Password is configured: no built-in admin or break-glass password answers.
+        Assert.False(_lan.TryAuthenticate("admin", "rensavel-admin", out _));
         _lan.SetCredentials("rescue", "rescue-pw");
 
         Assert.True(_lan.TryAuthenticate("rescue", "rescue-pw", out var breakGlass));
@@ -154,6 +170,7 @@ public sealed class LanAccessTests : IDisposable
         _lan.SetLanEnabled(false);
 
         Assert.False(_lan.IsLanAllowed(Client(LanIp)));
+        Assert.False(_lan.IsLanAllowed(Client(LanIpv6)));
         Assert.True(_lan.IsLanAllowed(Client(HostIp)));
     }
 
@@ -162,6 +179,15 @@ public sealed class LanAccessTests : IDisposable
         _users.CreateUser(username, "pw-" + username, role, null);
         Assert.True(_lan.TryAuthenticate(username, "pw-" + username, out var session));
         return _lan.IssueSessionCookie(new DefaultHttpContext(), session!);
+    }
+
+    private object? OnUsers(string sql)
+    {
+        using var conn = new SqliteConnection("Data Source=" + Path.Combine(_dataDir, "lan_users.db"));
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
     }
 
     private static string Signed(string payload) =>
