@@ -22,7 +22,7 @@ public sealed class FingerprintJobManager
     {
         lock (gate)
         {
-            if (current is { IsRunning: true })
+            if (current is { CompletedUtc: null })
             {
                 throw new InvalidOperationException(
                     $"A fingerprint job is already running (id={current.Id}, started={current.StartedUtc:o}). " +
@@ -103,10 +103,13 @@ public sealed class FingerprintJob
     /// <summary>Publish an event to all current subscribers and append it to the log.</summary>
     public void Publish(JobEvent evt)
     {
-        lock (eventsLock) { eventLog.Add(evt); }
-        foreach (var ch in subscribers)
+        lock (eventsLock)
         {
-            try { ch.Writer.TryWrite(evt); } catch { /* channel may be closed */ }
+            eventLog.Add(evt);
+            foreach (var ch in subscribers)
+            {
+                try { ch.Writer.TryWrite(evt); } catch { /* channel may be closed */ }
+            }
         }
     }
 
@@ -115,13 +118,15 @@ public sealed class FingerprintJob
     {
         var ch = Channel.CreateUnbounded<JobEvent>(new UnboundedChannelOptions { SingleReader = true });
 
-        // Snapshot the log under the events lock, then deliver. We snapshot rather than
-        // streaming so a slow log catch-up doesn't block live producers.
+        // Replay the log and join the subscribers under the events lock, so no event published
+        // meanwhile is missed or delivered twice. The channel is unbounded, so writes never block.
         List<JobEvent> snapshot;
-        lock (eventsLock) { snapshot = eventLog.ToList(); }
-        foreach (var evt in snapshot) ch.Writer.TryWrite(evt);
-
-        subscribers.Add(ch);
+        lock (eventsLock)
+        {
+            snapshot = eventLog.ToList();
+            foreach (var evt in snapshot) ch.Writer.TryWrite(evt);
+            subscribers.Add(ch);
+        }
         if (CompletedUtc is not null)
         {
             ch.Writer.TryComplete();

@@ -267,7 +267,7 @@ internal static class IdentifyFolderWorker
                     AddQueryMediaSeconds(store.TryGetMediaDurationSeconds(file));
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 job.IncrementFailed();
                 var offlineId = offlineRepo.InsertFromIdentify(root, relative, "failed", null, null, null, ex.Message, req.LibraryName);

@@ -91,10 +91,10 @@ public sealed class IdentifyJob
         lock (eventsLock)
         {
             eventLog.Add(evt);
-        }
-        foreach (var ch in subscribers)
-        {
-            try { ch.Writer.TryWrite(evt); } catch { }
+            foreach (var ch in subscribers)
+            {
+                try { ch.Writer.TryWrite(evt); } catch { }
+            }
         }
     }
 
@@ -109,13 +109,13 @@ public sealed class IdentifyJob
         lock (eventsLock)
         {
             snapshot = eventLog.ToList();
-        }
-        foreach (var e in snapshot)
-        {
-            ch.Writer.TryWrite(e);
-        }
+            foreach (var e in snapshot)
+            {
+                ch.Writer.TryWrite(e);
+            }
 
-        subscribers.Add(ch);
+            subscribers.Add(ch);
+        }
         if (CompletedUtc != null)
         {
             ch.Writer.TryComplete();

@@ -390,7 +390,7 @@ public sealed class OfflineResultsRepository
                    play_kind_updated_by, play_kind_updated_at_utc, epg_updated_by, epg_updated_at_utc
             FROM offline_log
             WHERE {string.Join(" AND ", clauses)}
-            ORDER BY id ASC
+            ORDER BY id DESC
             LIMIT $lim;
             """;
 

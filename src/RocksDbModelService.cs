@@ -407,7 +407,7 @@ public sealed class RocksDbModelService : IModelService, IQueryService, IDisposa
         foreach (var r in refs)
         {
             var trackRef = r.Get<uint>();
-            foreach (var media in new[] { MEDIA_AUDIO, MEDIA_VIDEO })
+            foreach (var media in r is MediaTrackReference m ? new[] { m.Media } : new[] { MEDIA_AUDIO, MEDIA_VIDEO })
             {
                 var trackIdBytes = db.Get(KeyR(media, trackRef));
                 if (trackIdBytes == null)
@@ -424,6 +424,12 @@ public sealed class RocksDbModelService : IModelService, IQueryService, IDisposa
                 break;
             }
         }
+    }
+
+    /// <summary>A track reference found by a query, with the media it was counted in (audio and video count apart).</summary>
+    private sealed record MediaTrackReference(byte Media, uint Id) : IModelReference
+    {
+        public T Get<T>() => (T)(object)Id;
     }
 
     // ------------------------------------------------------------------ Query
@@ -555,7 +561,7 @@ public sealed class RocksDbModelService : IModelService, IQueryService, IDisposa
                         sub.SequenceAt,
                         score);
 
-                    candidates.AddMatchesForTrack(sub.TrackReference, new[] { match });
+                    candidates.AddMatchesForTrack(new MediaTrackReference(media, trackRef), new[] { match });
                 }
             }
         }

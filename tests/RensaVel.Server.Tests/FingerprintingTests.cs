@@ -32,6 +32,20 @@ public class FingerprintingTests
     }
 
     [Fact]
+    public void RocksDb_VideoQuery_NamesTheVideoTrack_ThoughAnAudioTrackHasTheSameReference()
+    {
+        using var db = new RocksDbModelService(Path.Combine(TestAudio.TempDir(), "rocks"));
+        db.Insert(new TrackInfo("song", "Song", "Artist"), new AVHashes(AudioFingerprinter.Fingerprint(TestAudio.Melody(24, 20, Rate)), null));
+        var fingerprints = AudioFingerprinter.Fingerprint(TestAudio.Melody(25, 20, Rate));
+        var video = new Hashes(fingerprints, fingerprints.DurationInSeconds, MediaType.Video);
+        db.Insert(new TrackInfo("clip", "Clip", "Artist", null, MediaType.Video), new AVHashes(null, video));
+
+        var top = QueryMatcher.Query(video, db, new QueryConfiguration { ThresholdVotes = MonitorDefaults.DefaultThresholdVotes })[0];
+
+        Assert.Equal(("clip", MediaType.Video), (top.Track.Id, top.Track.MediaType));
+    }
+
+    [Fact]
     public void Sqlite_RoundTripsTrackHashes()
     {
         var repo = new SqliteFingerprintRepository(Path.Combine(TestAudio.TempDir(), "fp.db"));

@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Globalization;
 using ClosedXML.Excel;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -100,6 +102,59 @@ public class IdentifyTests
         Assert.Single(events, e => e.Event == "item");
         Assert.Equal(1, job.Processed);
         Assert.True(job.QuotaExceeded);
+    }
+
+    [Fact]
+    public async Task FolderIdentify_CancelledWhileAFileIsRead_NeitherCountsNorStoresItAsFailed()
+    {
+        var dir = TestAudio.TempDir();
+        var config = Config(dir);
+        var scan = Path.Combine(dir, "scan");
+        Directory.CreateDirectory(scan);
+        // A recording still being written: ffmpeg waits on it until the job is cancelled.
+        var live = Path.Combine(scan, "live.mp3");
+        using (var mkfifo = Process.Start("mkfifo", [live]))
+            mkfifo.WaitForExit();
+        using var store = new FingerprintStore(config, NullLoggerFactory.Instance);
+        var offline = new OfflineResultsRepository(config);
+        var job = new IdentifyJobManager().StartNewJob(scan, 1, new IdentifyJobOptions());
+
+        var run = IdentifyFolderWorker.RunAsync(job, [live], scan, new FolderIdentifyRequest { ChunkSeconds = 10 }, store, offline,
+            new LicenseService(), new OfflineIdentifyUsageService(config));
+        for (var i = 0; i < 200 && job.CurrentFile is null; i++)
+            await Task.Delay(50);
+        job.Cancel();
+        await run;
+
+        Assert.Equal((0, 0), (job.Failed, job.Processed));
+        Assert.Empty(offline.QueryByScanRoot(scan));
+    }
+
+    [Fact]
+    public void OfflineLog_PastTheRowCap_MappingAndReportFindTheRecentWindow()
+    {
+        var dir = TestAudio.TempDir();
+        var offline = new OfflineResultsRepository(Config(dir));
+        // A log in use for long: 100000 rows of old scans, then two of a recent one.
+        using (var conn = new SqliteConnection("Data Source=" + Path.Combine(dir, "data", "offline_results.db")))
+        {
+            conn.Open();
+            using var tx = conn.BeginTransaction();
+            using var insert = conn.CreateCommand();
+            insert.Transaction = tx;
+            insert.CommandText = "INSERT INTO offline_log (identified_at_utc, type, scan_root, source_file) " +
+                "VALUES ('2020-01-01T00:00:00.0000000Z', 'nomatch', '/old', '/old/old.mp3')";
+            for (var i = 0; i < 100000; i++)
+                insert.ExecuteNonQuery();
+            tx.Commit();
+        }
+        string[] recent = ["show_2026-12-02_10-00-00.mp3", "show_2026-12-02_11-00-00.mp3"];
+        foreach (var name in recent)
+            offline.InsertFromIdentify(Path.Combine(dir, "scan"), name, "unmatched", null, null, null, null, null);
+        var from = new DateTime(2026, 12, 2, 0, 0, 0, DateTimeKind.Local).ToUniversalTime();
+
+        Assert.Equal(recent, offline.QueryForMapping(from, from.AddDays(1), null, null).Select(e => e.SourceRelative));
+        Assert.Equal(recent, offline.QueryForReport(from, from.AddDays(1), null).Select(e => e.SourceRelative));
     }
 
     [Fact]
