@@ -349,7 +349,11 @@ public sealed class JioTvEpgService
         var localDate = nowLocal.Date;
         var start = localDate + t1;
         var end = localDate + t2;
-        if (end <= start) end = end.AddDays(1);  // wrap past midnight
+        if (end <= start)  // wrap past midnight
+        {
+            if (nowLocal < end) start = start.AddDays(-1);  // already past midnight: it began yesterday
+            else end = end.AddDays(1);
+        }
 
         var tz = TimeZoneInfo.Local;
         var startMs = new DateTimeOffset(start, tz.GetUtcOffset(start)).ToUnixTimeMilliseconds();

@@ -419,14 +419,13 @@ public sealed class RecordingService : IAsyncDisposable
         {
             var worker = kv.Value;
             if (!worker.NeedsRestart) continue;
-            if (!workers.TryRemove(kv.Key, out var dead)) continue;
 
             var gate = LifecycleLockFor(kv.Key);
             gate.Wait();
             try
             {
-                if (workers.ContainsKey(kv.Key)) continue;
-                try { dead.StopAsync().GetAwaiter().GetResult(); } catch { }
+                if (!workers.TryRemove(kv)) continue;  // under the lock: a stop or start that came first wins
+                try { worker.StopAsync().GetAwaiter().GetResult(); } catch { }
 
                 var fresh = new RecordingWorker(worker.Stream, worker.SegmentSeconds, this);
                 if (!workers.TryAdd(kv.Key, fresh))
@@ -996,6 +995,7 @@ public sealed class RecordingService : IAsyncDisposable
             {
                 try { await loopTask.ConfigureAwait(false); } catch { }
             }
+            try { proc?.Dispose(); } catch { }
         }
 
         private async Task LoopAsync()

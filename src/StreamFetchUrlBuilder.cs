@@ -101,6 +101,10 @@ public static class StreamFetchUrlBuilder
                 if (pick.Variant != null && !string.IsNullOrEmpty(pick.EffectiveUrl))
                     return new ResolvedFetchUrl(pick.EffectiveUrl, yt.Diagnostic, pick.Variant);
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 log.LogDebug(ex, "HLS variant pick on YouTube CDN URL failed; using yt-dlp URL directly.");

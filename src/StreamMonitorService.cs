@@ -326,14 +326,13 @@ public sealed class StreamMonitorService : IAsyncDisposable
             if (stoppedStreamIds.ContainsKey(kv.Key)) continue;
             var w = kv.Value;
             if (!w.NeedsRestart) continue;
-            if (!workers.TryRemove(kv.Key, out var dead)) continue;
 
             var gate = LifecycleLockFor(kv.Key);
             gate.Wait();
             try
             {
-                if (workers.ContainsKey(kv.Key)) continue;
-                try { dead.StopAsync().GetAwaiter().GetResult(); }
+                if (!workers.TryRemove(kv)) continue;  // under the lock: a stop or start that came first wins
+                try { w.StopAsync().GetAwaiter().GetResult(); }
                 catch (Exception ex) { logger.LogWarning(ex, "Failed to stop dead monitor worker for '{Name}' before restart.", w.Stream.Name); }
 
                 var replacement = new MonitorWorker(w.Stream, w.IntervalSeconds, w.CaptureSeconds, w.MinConfidence, w.ThresholdVotes, this);
@@ -706,7 +705,7 @@ public sealed class StreamMonitorService : IAsyncDisposable
                     var captured = false;
                     string? captureErr = null;
 
-                    if (parent.PreferRecordingCapture ||
+                    if (parent.PreferRecordingCapture &&
                         parent.recordings.TryGetActiveSegmentForMonitor(stream.Id, out _, out _))
                     {
                         captured = await TryCaptureIntervalFromRecordingAsync(wavPath, slotStart, cts.Token).ConfigureAwait(false);
@@ -1093,7 +1092,8 @@ public sealed class StreamMonitorService : IAsyncDisposable
 
         private async Task TryEnqueueCaptureAsync(CaptureJob job, CancellationToken ct)
         {
-            await identifyQueue.Writer.WriteAsync(job, ct).ConfigureAwait(false);
+            try { await identifyQueue.Writer.WriteAsync(job, ct).ConfigureAwait(false); }
+            catch { ReleaseCaptureJobResources(job); throw; }
             Interlocked.Increment(ref queuedCaptureJobs);
         }
 
@@ -1355,7 +1355,7 @@ public sealed class StreamMonitorService : IAsyncDisposable
                     Confidence = top?.Confidence, Title = top?.Title, Message = reason
                 };
             }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
                 return null;
             }
@@ -1444,7 +1444,7 @@ public sealed class StreamMonitorService : IAsyncDisposable
                     Confidence = top?.Confidence, Title = top?.Title, Message = reason
                 };
             }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
                 return null;
             }

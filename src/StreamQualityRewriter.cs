@@ -184,17 +184,19 @@ public static class StreamQualityRewriter
         var path = uri.AbsolutePath; // may include trailing /play/xyz or /play/xyz.mpd
 
         // Already pointing at the .m3u8 route — nothing to do.
-        if (path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase)) return url;
+        if (path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) &&
+            !path.StartsWith("/play/", StringComparison.OrdinalIgnoreCase)) return url;
 
         // /play/xyz    →  /live/xyz.m3u8
         // /play/xyz.mpd →  /live/xyz.m3u8  (strip the extension)
         // /live/xyz    →  /live/xyz.m3u8  (user typed the wrong route)
+        // /live/xyz.mpd →  /live/xyz.m3u8
         // Anything else (e.g. /playlist/xyz, /lives/xyz) — pass through.
         if (path.StartsWith("/live/", StringComparison.OrdinalIgnoreCase))
         {
             var uriBuilder = new UriBuilder(uri)
             {
-                Path     = path.TrimEnd('/') + ".m3u8",
+                Path     = (path.EndsWith(".mpd", StringComparison.OrdinalIgnoreCase) ? path[..^".mpd".Length] : path.TrimEnd('/')) + ".m3u8",
                 Query    = uri.Query.StartsWith('?') ? uri.Query[1..] : uri.Query,
                 Fragment = uri.Fragment.StartsWith('#') ? uri.Fragment[1..] : uri.Fragment,
             };

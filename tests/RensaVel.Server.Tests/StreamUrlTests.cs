@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace RensaVel.Server.Tests;
@@ -20,6 +21,27 @@ public class StreamUrlTests
         var found = StreamDuplicateChecker.FindDuplicateByUrl([existing], "new", candidateUrl);
 
         Assert.Equal(duplicate ? existing : null, found);
+    }
+
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public async Task YoutubeResolver_KeepsAudioOnlyAndRecordingUrlsApart()
+    {
+        // A yt-dlp that answers the monitor's audio formats (ba/...) and the recording's formats with different URLs.
+        var ytDlp = Path.Combine(TestAudio.TempDir(), "yt-dlp");
+        File.WriteAllText(ytDlp, "#!/bin/sh\nwhile [ $# -gt 0 ]; do [ \"$1\" = -f ] && f=$2; shift; done\n"
+            + "case \"$f\" in ba/*) echo http://127.0.0.1:9/audio.m4a ;; *) echo http://127.0.0.1:9/video.mp4 ;; esac\n");
+        File.SetUnixFileMode(ytDlp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Monitor:YtDlpPath"] = ytDlp,
+            ["Monitor:YtDlpAutoDownload"] = "false"
+        }).Build();
+        const string page = "https://www.youtube.com/watch?v=cacheKey18a";
+
+        var monitor = await YoutubeStreamResolver.ResolveAsync(page, config, null, audioOnly: true);
+        var recording = await YoutubeStreamResolver.ResolveAsync(page, config, null, audioOnly: false);
+
+        Assert.Equal(("http://127.0.0.1:9/audio.m4a", "http://127.0.0.1:9/video.mp4"), (monitor.StreamUrl, recording.StreamUrl));
     }
 
     [Theory]
@@ -61,6 +83,32 @@ public class StreamUrlTests
 
         Assert.Equal(expectedHeight, pick.Variant?.Height);
         Assert.Equal(baseUrl + expectedPath, pick.EffectiveUrl);
+    }
+
+    [Fact]
+    public async Task Epg_AfterMidnight_FindsTheLiveShowThatBeganBeforeIt()
+    {
+        // 01:00 during "Late Movie" (11:30 PM - 2:00 AM), which only the live card names: the catchup list ends before it.
+        var midnight = new DateTime(2026, 12, 2, 0, 0, 0, DateTimeKind.Local);
+        static long Ms(DateTime local) => new DateTimeOffset(local).ToUnixTimeMilliseconds();
+        var html = $"""
+            <div><img alt="Late Movie"><h2>News 24</h2><span>11:30 PM - 2:00 AM</span><p class="desc">Feature film</p>
+            <a href="/play/143?live=true">Watch live</a></div>
+            <ul><li><a href="/catchup/play/143?start={Ms(midnight.AddHours(-4))}&amp;end={Ms(midnight.AddMinutes(-30))}&amp;showname=Evening+News">Evening News</a></li></ul>
+            """;
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        _ = Task.Run(async () => { while (true) await ServeOnceAsync(server, html); });
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["JioTv:Url"] = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}"
+        }).Build();
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        var epg = new JioTvEpgService(http, new JioTvService(config), config, NullLogger<JioTvEpgService>.Instance);
+
+        var now = await epg.GetCurrentProgramAsync("http://127.0.0.1:5001/play/143", midnight.AddHours(1).ToUniversalTime(), default);
+
+        Assert.Equal(("Late Movie", Ms(midnight.AddMinutes(-30)), Ms(midnight.AddHours(2))), (now?.ShowName, now?.StartEpochMs, now?.EndEpochMs));
     }
 
     /// <summary>Answers one HTTP request with <paramref name="body"/> as an HLS playlist.</summary>
