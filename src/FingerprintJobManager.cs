@@ -120,11 +120,9 @@ public sealed class FingerprintJob
 
         // Replay the log and join the subscribers under the events lock, so no event published
         // meanwhile is missed or delivered twice. The channel is unbounded, so writes never block.
-        List<JobEvent> snapshot;
         lock (eventsLock)
         {
-            snapshot = eventLog.ToList();
-            foreach (var evt in snapshot) ch.Writer.TryWrite(evt);
+            foreach (var evt in eventLog) ch.Writer.TryWrite(evt);
             subscribers.Add(ch);
         }
         if (CompletedUtc is not null)

@@ -105,11 +105,9 @@ public sealed class IdentifyJob
             SingleReader = true
         });
 
-        List<JobEvent> snapshot;
         lock (eventsLock)
         {
-            snapshot = eventLog.ToList();
-            foreach (var e in snapshot)
+            foreach (var e in eventLog)
             {
                 ch.Writer.TryWrite(e);
             }

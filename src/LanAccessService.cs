@@ -392,12 +392,9 @@ public sealed class LanAccessService
     {
         var url = config["Kestrel:Endpoints:Http:Url"] ?? string.Empty;
         if (string.IsNullOrWhiteSpace(url)) return true;
-        return url.Contains("0.0.0.0", StringComparison.Ordinal)
-            || url.Contains("[::]", StringComparison.Ordinal)
-            || url.Contains("*:5050", StringComparison.Ordinal)
-            || !(url.Contains("localhost", StringComparison.OrdinalIgnoreCase)
-                || url.Contains("127.0.0.1", StringComparison.Ordinal)
-                || url.Contains("[::1]", StringComparison.Ordinal));
+        return !(url.Contains("localhost", StringComparison.OrdinalIgnoreCase)
+            || url.Contains("127.0.0.1", StringComparison.Ordinal)
+            || url.Contains("[::1]", StringComparison.Ordinal));
     }
 
     private static void CollectLanAddressesFromInterfaces(List<string> list)

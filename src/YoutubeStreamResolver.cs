@@ -95,7 +95,8 @@ internal static class YoutubeStreamResolver
             return new ResolveResult(false, clean, "Not a YouTube URL.", null);
 
         var videoId = TryExtractVideoId(clean);
-        if (videoId is not null && TryGetCached(videoId + (audioOnly ? "|audio" : "|av"), out var cached))
+        var cacheKey = videoId + (audioOnly ? "|audio" : "|av"); // audio-only and recording formats cached apart
+        if (videoId is not null && TryGetCached(cacheKey, out var cached))
         {
             log?.LogDebug("YouTube cache hit for {VideoId}", videoId);
             return new ResolveResult(true, cached, null, "YouTube via yt-dlp (cached)");
@@ -127,7 +128,7 @@ internal static class YoutubeStreamResolver
             if (videoId is not null)
             {
                 var ttl = ResolveCacheTtl(config, direct);
-                UrlCache[videoId + (audioOnly ? "|audio" : "|av")] = new CacheEntry(direct, DateTime.UtcNow.Add(ttl));
+                UrlCache[cacheKey] = new CacheEntry(direct, DateTime.UtcNow.Add(ttl));
             }
 
             log?.LogInformation("YouTube resolved for capture: {VideoId} → direct stream", videoId ?? "?");
