@@ -255,12 +255,12 @@ public static class HelpAssistantService
         string? tabHint,
         string? kindHint)
     {
-        var qualLower = normalized.ToLowerInvariant();
+        var q = normalized.ToLowerInvariant();
         var ranked = new List<(HelpKnowledgeBase.Topic Topic, int Score)>();
 
         foreach (var entry in HelpKnowledgeBase.All)
         {
-            var score = ScoreTopic(tokens, qualLower, entry, tabHint, kindHint);
+            var score = ScoreTopic(tokens, q, entry, tabHint, kindHint);
             if (score > 0)
                 ranked.Add((entry, score));
         }

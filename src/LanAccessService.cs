@@ -49,7 +49,7 @@ public sealed class LanAccessService
         try { Directory.CreateDirectory(dataDir); } catch { }
         _stateFile = Path.Combine(dataDir, "lanaccess.json");
 
-        var defaultUser = config["LanAccess:Password"] ?? string.Empty; // no password set: no seeded admin, no break-glass login
+        var defaultPassword = config["LanAccess:Password"] ?? string.Empty; // no password set: no seeded admin, no break-glass login
         var defaultUsername = config["LanAccess:Username"] ?? "admin";
         var defaultEnabled = config.GetValue<bool?>("LanAccess:Enabled") ?? true;
         var defaultTabs = config.GetSection("LanAccess:PublicTabs").Get<string[]>() ?? new[] { "report", "results", "about" };
@@ -65,7 +65,7 @@ public sealed class LanAccessService
             _lanEnabled = persisted.Enabled;
             _username = string.IsNullOrWhiteSpace(persisted.Username) ? defaultUsername : persisted.Username;
             _passwordHash = string.IsNullOrWhiteSpace(persisted.PasswordHash)
-                ? HashPassword(defaultUser)
+                ? HashPassword(defaultPassword)
                 : persisted.PasswordHash;
             // An explicitly-empty persisted list is treated as a missing/corrupt file:
             // re-seed from appsettings so the LAN page never silently goes dark.
@@ -93,7 +93,7 @@ public sealed class LanAccessService
         {
             _lanEnabled = defaultEnabled;
             _username = defaultUsername;
-            _passwordHash = HashPassword(defaultUser);
+            _passwordHash = HashPassword(defaultPassword);
             _publicTabs = new HashSet<string>(
                 defaultTabs
                     .Select(t => (t ?? string.Empty).Trim().ToLowerInvariant())
@@ -104,11 +104,11 @@ public sealed class LanAccessService
             logger.LogInformation("LanAccess state initialised at {File} from appsettings defaults.", _stateFile);
         }
 
-        if (_users.CountUsers() == 0 && defaultUser.Length > 0)
+        if (_users.CountUsers() == 0 && defaultPassword.Length > 0)
         {
             try
             {
-                _users.CreateUser(_username, defaultUser, "admin", "Administrator");
+                _users.CreateUser(_username, defaultPassword, "admin", "Administrator");
                 logger.LogInformation("Seeded initial LAN admin user '{User}' from lanaccess defaults (change password after first login).", _username);
             }
             catch (Exception ex)
@@ -759,7 +759,7 @@ public sealed class LanAccessService
     };
 
     // Prefer home/office ranges (192.168 → 10 → 172.16-31).
-    internal static int    AddressSortKey(string ip)
+    internal static int AddressSortKey(string ip)
     {
         if (ip.StartsWith("192.168.", StringComparison.Ordinal)) return 0;
         if (ip.StartsWith("10.", StringComparison.Ordinal)) return 1;

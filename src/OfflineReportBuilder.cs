@@ -11,9 +11,9 @@ internal static class OfflineReportBuilder
 {
     public static MonitorLogEntry ToMonitorLogEntry(OfflineLogEntry e)
     {
-        var base0 = Path.GetFileName(e.SourceFile);
+        var baseName = Path.GetFileName(e.SourceFile);
         var streamName = string.IsNullOrWhiteSpace(e.SourceRelative)
-            ? base0
+            ? baseName
             : e.SourceRelative.Replace('\\', '/');
 
         double? queryLen = e.QueryLengthSeconds;

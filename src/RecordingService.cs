@@ -403,8 +403,8 @@ public sealed class RecordingService : IAsyncDisposable
 
     public async Task StopAllAsync()
     {
-        foreach (var kv in workers.Values)
-            await kv.StopAsync();
+        foreach (var w in workers.Values)
+            await w.StopAsync();
     }
 
     /// <summary>

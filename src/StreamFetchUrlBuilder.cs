@@ -16,9 +16,9 @@ public static class StreamFetchUrlBuilder
     /// <summary>Port + mode rewrite without hitting the network (for header detection).</summary>
     public static string PrepareSourceUrl(StreamEntry stream, int jioTvPort, IConfiguration? config = null)
     {
-        var u0 = StreamQualityRewriter.ApplyJioTvPort(stream.Url, jioTvPort);
-        u0 = StreamQualityRewriter.NormaliseHlsUrl(u0);
-        return StreamQualityRewriter.ApplyQuality(u0, stream.Quality);
+        var url = StreamQualityRewriter.ApplyJioTvPort(stream.Url, jioTvPort);
+        url = StreamQualityRewriter.NormaliseHlsUrl(url);
+        return StreamQualityRewriter.ApplyQuality(url, stream.Quality);
     }
 
     public static void ApplyFfmpegHeaders(

@@ -1628,9 +1628,9 @@ public sealed class StreamMonitorService : IAsyncDisposable
             var untilReady = slotStart.AddSeconds(captureSeconds + RecordingSliceReadySeconds) - DateTime.UtcNow;
             if (untilReady > TimeSpan.Zero)
                 await Task.Delay(untilReady, ct).ConfigureAwait(false);
-            var st = parent.store.FingerprintSampleRate;
+            var sampleRate = parent.store.FingerprintSampleRate;
             var (ok, err) = await RecordingSegmentAudioReader.ExtractIntervalToWavAsync(
-                segPath, wavPath, offset, captureSeconds, st, parent.ffmpegPath, parent.reaper, parent.logger, ct).ConfigureAwait(false);
+                segPath, wavPath, offset, captureSeconds, sampleRate, parent.ffmpegPath, parent.reaper, parent.logger, ct).ConfigureAwait(false);
             if (!ok)
                 parent.logger.LogDebug("[MONITOR] {Name}: recording slice @ {Offset:F0}s failed: {Err}", stream.Name, offset, err);
             return ok;
@@ -1684,8 +1684,8 @@ public sealed class StreamMonitorService : IAsyncDisposable
             var stderrTask = proc.StandardError.ReadToEndAsync();
             // s16le: 2 bytes per frame (mono), so the worst-case buffer is targetSampleRate * seconds * 2.
             var ms = new MemoryStream(Math.Max(64 * 1024, targetSampleRate * 2 * captureSeconds));
-            var grace = captureSeconds + parent.CaptureGraceSeconds;
-            using var killTimer = new CancellationTokenSource(TimeSpan.FromSeconds(grace));
+            var captureLimit = captureSeconds + parent.CaptureGraceSeconds;
+            using var killTimer = new CancellationTokenSource(TimeSpan.FromSeconds(captureLimit));
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, killTimer.Token);
             var linkedCancelled = false;
             try

@@ -166,9 +166,9 @@ internal static class WavSanitizer
         uint outDataLength;
         if (isFloat)
         {
-            int wavByteLen = bitsPerSample / 8;
-            long frames = dataLength / wavByteLen;
-            outDataLength = (uint)(frames * 2);
+            int floatBytes = bitsPerSample / 8;
+            long samples = dataLength / floatBytes;
+            outDataLength = (uint)(samples * 2);
         }
         else
         {

@@ -148,9 +148,9 @@ internal static class YoutubeStreamResolver
         }
     }
 
-    private static bool TryGetCached(string videoId, out string url)
+    private static bool TryGetCached(string cacheKey, out string url)
     {
-        if (UrlCache.TryGetValue(videoId, out var entry) && entry.ExpiresUtc > DateTime.UtcNow)
+        if (UrlCache.TryGetValue(cacheKey, out var entry) && entry.ExpiresUtc > DateTime.UtcNow)
         {
             url = entry.Url;
             return true;
