@@ -122,7 +122,7 @@ internal static class IdentifyFolderWorker
                         }));
                     });
 
-                    var chunked = await store.IdentifyChunkedInLibraryAsync(
+                    var response = await store.IdentifyChunkedInLibraryAsync(
                         req.LibraryName,
                         file,
                         chunkSecs,
@@ -131,7 +131,6 @@ internal static class IdentifyFolderWorker
                         chunkFileConc,
                         chunkProgress,
                         ct).ConfigureAwait(false);
-                    var response = chunked;
                     var chunkTotal = response.Chunks.Count;
                     static bool ChunkHasMatchAboveConfidence(ChunkIdentifyResult ch, double minConfidence)
                     {

@@ -238,8 +238,7 @@ public sealed class JioTvEpgService
                 }
                 else
                 {
-                    var fresh = await FetchProgramsAsync(channelId, offset, nowLocalForOffset, ct).ConfigureAwait(false);
-                    programs = fresh;
+                    programs = await FetchProgramsAsync(channelId, offset, nowLocalForOffset, ct).ConfigureAwait(false);
                     if (programs is { Count: > 0 })
                     {
                         var fetchedUtc = DateTime.UtcNow;

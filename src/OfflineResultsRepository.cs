@@ -346,15 +346,13 @@ public sealed class OfflineResultsRepository
         int       limit = 100000)
     {
         var rowLimit = Math.Clamp(limit, 1, 100000);
-        var resolved = QueryFiltered(scanRoot, null, rowLimit)
+        return QueryFiltered(scanRoot, null, rowLimit)
             .Select(IdentifyFileNameTime.WithResolvedTimes)
             .Where(e => IdentifyFileNameTime.IsInUtcWindow(e.IdentifiedAtUtc, fromUtc, toUtc))
             .OrderBy(e => e.IdentifiedAtUtc, StringComparer.Ordinal)
             .ThenBy(e => e.Id)
             .Take(rowLimit)
             .ToList();
-
-        return resolved;
     }
 
     private IReadOnlyList<OfflineLogEntry> QueryFiltered(

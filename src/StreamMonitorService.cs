@@ -784,7 +784,7 @@ public sealed class StreamMonitorService : IAsyncDisposable
                     var processed = await ProcessReadyScheduleSlotsAsync(cts.Token).ConfigureAwait(false);
                     if (processed > 0)
                         parent.logger.LogDebug("[CYCLE] {Name}: processed {N} grid slot(s), next due {Due:HH:mm:ss}", stream.Name, processed, _nextCycleDueUtc);
-                    var dueWait = _nextCycleDueUtc.AddSeconds(captureSeconds + 3) - DateTime.UtcNow;
+                    var dueWait = _nextCycleDueUtc.AddSeconds(captureSeconds + RecordingSliceReadySeconds) - DateTime.UtcNow;
                     if (dueWait < TimeSpan.FromMilliseconds(250))
                         dueWait = TimeSpan.FromMilliseconds(250);
                     try

@@ -131,7 +131,7 @@ public static class StreamQualityRewriter
                       || (defaults.EnableEnglishVariant);
             var ind = (callerVariants?.Contains(JioTvRecordingDefaults.FlagIndia, StringComparison.OrdinalIgnoreCase) ?? false)
                       || (defaults.EnableIndiaVariant);
-            mergedVariants = $"{(eng ? "E" : "")}{(ind ? "I" : "")}";
+            mergedVariants = $"{(eng ? JioTvRecordingDefaults.FlagEnglish : "")}{(ind ? JioTvRecordingDefaults.FlagIndia : "")}";
         }
 
         // HLS tracks: a null or whitespace caller value means "no selection".
