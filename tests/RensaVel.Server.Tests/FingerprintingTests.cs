@@ -5,7 +5,7 @@ using SoundFingerprinting.Query;
 
 namespace RensaVel.Server.Tests;
 
-/// <summary>The fingerprint stores of the first commit with the SoundFingerprinting replacement.</summary>
+/// <summary>The fingerprint stores with the SoundFingerprinting replacement.</summary>
 public class FingerprintingTests
 {
     private const int Rate = AudioFingerprinter.SampleRate;

@@ -36,7 +36,7 @@ public class StreamUrlTests
             ["Monitor:YtDlpPath"] = ytDlp,
             ["Monitor:YtDlpAutoDownload"] = "false"
         }).Build();
-        const string page = "https://www.youtube.com/watch?v=cacheKey18a";
+        const string page = "https://www.youtube.com/watch?v=perFormatId";
 
         var monitor = await YoutubeStreamResolver.ResolveAsync(page, config, null, audioOnly: true);
         var recording = await YoutubeStreamResolver.ResolveAsync(page, config, null, audioOnly: false);
