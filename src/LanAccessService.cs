@@ -697,7 +697,7 @@ public sealed class LanAccessService
         });
     }
 
-    private static string HashPassword(string s)
+    internal static string HashPassword(string s)
     {
         var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(s));
         return Convert.ToHexString(bytes);
